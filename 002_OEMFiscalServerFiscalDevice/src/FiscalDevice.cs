@@ -16,6 +16,7 @@ using System.Data.SQLite;
 using OEMFiscalServer.FiscalDevice.APIclient;
 using OEMFiscalServer.FiscalDevice.Data;
 using OEMFiscalServer.JsonClasess;
+using TraceEventArgs = SkiData.FiscalDevices.TraceEventArgs;
 
 
 namespace OEMFiscalServer.FiscalDevice

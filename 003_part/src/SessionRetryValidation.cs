@@ -41,7 +41,7 @@ internal class SessionRetryValidation
         var connection = "Data Source=" + database + ";Version=3;Foreign Keys=True;";
         // The storage and the Entity Framework context are expected to pick up this connection, so
         // each run works on its own new file under obj.
-        Environment.SetEnvironmentVariable("TORVOZO_FISCAL_DB_CONNECTION", connection);
+        Environment.SetEnvironmentVariable("SKIDATA_FISCAL_DB_CONNECTION", connection);
 
         // Legacy table deliberately lacks the new pending column.
         using (var sqlite = new SQLiteConnection(connection))

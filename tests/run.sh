@@ -1,0 +1,31 @@
+#!/usr/bin/env bash
+# The project's test command: builds everything, runs the validation programs of 001_part and
+# 003_part under Mono, and closes with "N passed, N failed" (the PASS and FAIL lines counted; a
+# program that stops without a FAIL line counts as one failure).
+set -u -o pipefail
+cd "$(dirname "$0")/.."
+export MONO_IOMAP=all
+log=$(mktemp)
+if ! dotnet build OEMFiscalServer.slnx -nologo -v q; then
+    echo "0 passed, 1 failed"
+    exit 1
+fi
+
+run() {
+    local dir=$1 program=$2
+    shift 2
+    mkdir -p "$dir/obj/$program"
+    if ! (cd "$dir" && timeout 900 "$@" mono "bin/Debug/net48/$program.exe") 2>&1 | tee "$log.run"; then
+        grep -q '^FAIL:' "$log.run" || echo "FAIL: $program" | tee -a "$log.run"
+    fi
+    cat "$log.run" >> "$log"
+}
+
+run 001_part CurrencyValidation
+run 003_part SessionRetryValidation
+
+passed=$(grep -c '^PASS:' "$log")
+failed=$(grep -c '^FAIL:' "$log")
+rm -f "$log" "$log.run"
+echo "$passed passed, $failed failed"
+[ "$failed" -eq 0 ]

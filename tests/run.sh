@@ -1,9 +1,11 @@
 #!/usr/bin/env bash
 # The project's test command: builds everything, runs the validation programs of 001_part and
-# 003_part under Mono, and closes with "N passed, N failed" (the PASS and FAIL lines counted; a
+# 003_part and the tests of tests/FiscalDeviceTests under Mono (these start and stop the API
+# stand-in themselves and open the dialogs, under xvfb-run where there is no display), and closes with "N passed, N failed" (the PASS and FAIL lines counted; a
 # program that stops without a FAIL line counts as one failure).
 set -u -o pipefail
 cd "$(dirname "$0")/.."
+bash stubs/InvoicingApi/hosts.sh
 export MONO_IOMAP=all
 log=$(mktemp)
 if ! dotnet build OEMFiscalServer.slnx -nologo -v q; then
@@ -23,6 +25,11 @@ run() {
 
 run 001_part CurrencyValidation
 run 003_part SessionRetryValidation
+if [ -n "${DISPLAY:-}" ]; then
+    run tests/FiscalDeviceTests FiscalDeviceTests
+else
+    run tests/FiscalDeviceTests FiscalDeviceTests xvfb-run -a
+fi
 
 passed=$(grep -c '^PASS:' "$log")
 failed=$(grep -c '^FAIL:' "$log")

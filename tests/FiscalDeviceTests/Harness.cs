@@ -191,19 +191,25 @@ internal static partial class Tests
     }
 
     /// <summary>
+    /// The lines the stand-in printed that start so, once it had time to print the last request.
+    /// </summary>
+    private static List<string> Lines(string start)
+    {
+        Thread.Sleep(300);
+        lock (apiLines) return apiLines.Where(line => line.StartsWith(start)).ToList();
+    }
+
+    /// <summary>
     /// The bodies the stand-in printed for a route, such as "POST /transaction/save", in order.
     /// </summary>
     private static List<JObject> Received(string route)
     {
-        Thread.Sleep(300);
-        lock (apiLines)
-            return apiLines.Where(line => line.StartsWith(route + " ")).Select(line => JObject.Parse(line.Substring(route.Length + 1))).ToList();
+        return Lines(route + " ").Select(line => JObject.Parse(line.Substring(route.Length + 1))).ToList();
     }
 
     private static int Requests(string start)
     {
-        Thread.Sleep(300);
-        lock (apiLines) return apiLines.Count(line => line.StartsWith(start));
+        return Lines(start).Count;
     }
 
     [STAThread]

@@ -346,7 +346,7 @@ namespace OEMFiscalServer.FiscalDevice
                         identification.ShowDialog();
                     }
                 }
-                else
+                else if (jcustomer != null)
                 {
                     jcustomer.externalId = customerId.ToString();
                 }

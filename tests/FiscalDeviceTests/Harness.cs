@@ -93,7 +93,12 @@ internal static partial class Tests
     /// </summary>
     private static TransactionResult Sale(Device device, string reference, Item item, params Payment[] payments)
     {
-        device.OpenTransaction(new TransactionData { ReferenceId = reference, InvoiceNumber = "1", Timestamp = DateTime.Now, Customer = new Contact { Name = "Cliente" } });
+        return Sale(device, new TransactionData { ReferenceId = reference, InvoiceNumber = "1", Timestamp = DateTime.Now, Customer = new Contact { Name = "Cliente" } }, item, payments);
+    }
+
+    private static TransactionResult Sale(Device device, TransactionData transaction, Item item, params Payment[] payments)
+    {
+        device.OpenTransaction(transaction);
         if (item != null) device.AddItem(item);
         foreach (Payment payment in payments) device.AddPayment(payment);
         return (TransactionResult)device.CloseTransaction();

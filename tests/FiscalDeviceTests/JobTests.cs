@@ -113,10 +113,8 @@ internal static partial class Tests
         Sale(device, "n1", Parking(ItemType.Sale, "T-9999"), Pay(1190m));
         Check(answers.Count == 0 && Received("POST /transaction/save")[2]["customer"]["externalId"].Type == Newtonsoft.Json.Linq.JTokenType.Null && Requests("GET /client/find") == 1, "Sin documento electronico no se identifica al cliente");
 
-        device.OpenTransaction(new TransactionData { ReferenceId = "s1", InvoiceNumber = "1", Timestamp = DateTime.Now });
-        device.AddItem(Parking(ItemType.Sale, "T-1001"));
-        device.AddPayment(Pay(1190m));
-        Check(((TransactionResult)device.CloseTransaction()).Success && Received("POST /transaction/save")[3]["customer"].Type == Newtonsoft.Json.Linq.JTokenType.Null, "Ticket conocido sin cliente cierra y se envia sin cliente");
+        var noCustomer = new TransactionData { ReferenceId = "s1", InvoiceNumber = "1", Timestamp = DateTime.Now };
+        Check(Sale(device, noCustomer, Parking(ItemType.Sale, "T-1001"), Pay(1190m)).Success && Received("POST /transaction/save")[3]["customer"].Type == Newtonsoft.Json.Linq.JTokenType.Null, "Ticket conocido sin cliente cierra y se envia sin cliente");
     }
 
     private static void ShiftTest()

@@ -17,7 +17,6 @@ fi
 run() {
     local dir=$1 program=$2
     shift 2
-    mkdir -p "$dir/obj/$program"
     if ! (cd "$dir" && timeout 900 "$@" mono "bin/Debug/net48/$program.exe") 2>&1 | tee "$log.run"; then
         grep -q '^FAIL:' "$log.run" || echo "FAIL: $program" | tee -a "$log.run"
     fi

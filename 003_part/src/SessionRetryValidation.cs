@@ -37,6 +37,7 @@ internal class SessionRetryValidation
     private static void Main()
     {
         var root = Path.GetFullPath("obj/SessionRetryValidation");
+        Directory.CreateDirectory(root);
         var database = Path.Combine(root, Guid.NewGuid().ToString("N") + ".db");
         var connection = "Data Source=" + database + ";Version=3;Foreign Keys=True;";
         // The storage and the Entity Framework context are expected to pick up this connection, so

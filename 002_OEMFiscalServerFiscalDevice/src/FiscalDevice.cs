@@ -304,6 +304,11 @@ namespace OEMFiscalServer.FiscalDevice
         public Result CloseTransaction()
         {
             WriteTrace(TraceLevel.Info, "CloseTransaction");
+            if (transmissionService == null)
+            {
+                WriteTrace(TraceLevel.Error, "No fue posible cerrar la transaccion: el servicio de transmision no esta inicializado. Verifique que Install haya finalizado correctamente y revise sus errores de inicializacion.");
+                return new TransactionResult(false, null, null, new ReceiptElement[0]);
+            }
             JTransactionData data = new JTransactionData();
             data.devId = deviceId;
             data.invoiceNumber = lastTransactionData.InvoiceNumber;
@@ -738,6 +743,11 @@ namespace OEMFiscalServer.FiscalDevice
             JSession session = storageService.GetCurrentSession();
             if (session != null)
             {
+                if (transmissionService == null)
+                {
+                    WriteTrace(TraceLevel.Error, "No fue posible cerrar el turno: el servicio de transmision no esta inicializado. Verifique que Install haya finalizado correctamente y revise sus errores de inicializacion.");
+                    return new Result(false);
+                }
                 DateTime date = DateTime.Now;
                 session.dateUntil = date.ToString(isoFormat, CultureInfo.InvariantCulture);
                 transmissionService.CloseSession(session);

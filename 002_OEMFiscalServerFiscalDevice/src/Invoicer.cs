@@ -16,9 +16,9 @@ namespace OEMFiscalServer.FiscalDevice
     public class Invoicer
     {
         /// <summary>
-        /// One centimetre is 72/2.54 points, so an 8 cm width gives about 227.6 points.
+        /// One centimetre is 72/2.54 points, so an 8 cm width gives about 226.8 points.
         /// </summary>
-        private static float getConvertCmsToPoints(float cm) => cm * 28.452755f;
+        private static float getConvertCmsToPoints(float cm) => cm * 28.346457f;
 
         /// <summary>
         /// Writes the shift-closing report with header data, a payments table and a tariffs table,
@@ -298,6 +298,7 @@ namespace OEMFiscalServer.FiscalDevice
             // otherwise no number line is printed.
             if (invoiceDao != null && invoiceDao.nroInvoice != null && invoiceDao.nroInvoice != "")
             {
+                nroFactura = invoiceDao.nroInvoice;
                 cell.Colspan = 2;
                 cell.Phrase = new Paragraph("Factura electrónica de venta Nro " + invoiceDao.nroInvoice, fontNormal);
                 tableHeader.AddCell(cell);
@@ -305,7 +306,7 @@ namespace OEMFiscalServer.FiscalDevice
             }
             else if (config.pos.currentInvoice != 0)
             {
-                // nroFactura is set only in this branch and is later part of the CUFE input.
+                // nroFactura is the printed number, and is later part of the CUFE input.
                 nroFactura = config.pos.resolutionPre + config.pos.currentInvoice.ToString();
                 cell.Colspan = 2;
                 cell.Phrase = new Paragraph((config.electronic == false ? "Fact POS Nro " : "Factura electrónica de venta Nro ") + config.pos.resolutionPre + config.pos.currentInvoice.ToString(), fontNormal);
@@ -383,16 +384,15 @@ namespace OEMFiscalServer.FiscalDevice
                     tableData.AddCell(cell);
                     DateTime parkingEntryTime = DateTime.ParseExact(parking.entryTime, "yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture);
                     // Elapsed time is split from total seconds into hours, minutes and seconds by
-                    // truncation; 9000.7 s gives 2.5002 h, so 02:30:00. Hours are not capped at
-                    // 24, so a stay of 30 h prints 30:00:00, and PadLeft only pads, never trims.
+                    // truncation, taking whole hours and minutes off the seconds; 9000.7 s gives
+                    // 02:30:00. Hours are not capped at 24, so a stay of 30 h prints 30:00:00, and
+                    // PadLeft only pads, never trims.
                     double total = (dateTime - parkingEntryTime).TotalSeconds;
-                    var dH = total / 3600.0;
-                    var Hours = (int)dH;
-                    total = dH - Hours;
-                    var dM = total * 60.0;
-                    var Minutes = (int)dM;
-                    total = dM - Minutes;
-                    var Second = (int)(total * 60.0);
+                    var Hours = (int)(total / 3600.0);
+                    total -= Hours * 3600.0;
+                    var Minutes = (int)(total / 60.0);
+                    total -= Minutes * 60.0;
+                    var Second = (int)total;
                     cell.Phrase = new Paragraph("Tiempo Total " + Hours.ToString().PadLeft(2, '0') + ":" + Minutes.ToString().PadLeft(2, '0') + ":" + Second.ToString().PadLeft(2, '0'), fontMin);
                     cell.PaddingBottom = padding;
                     tableData.AddCell(cell);
@@ -603,8 +603,8 @@ namespace OEMFiscalServer.FiscalDevice
                 string numAdq = "1";
                 // The concatenation order is the hash input; reordering, adding separators or
                 // changing any field's format yields a different CUFE for the same sale.
-                // nroFactura stays empty when the number came from invoiceDao, and nit stays empty
-                // when config.nit is null.
+                // nroFactura stays empty when no number is printed, and nit stays empty when
+                // config.nit is null.
                 string concatCUFE = nroFactura + date + time + valorBruto + codImp1 + codImp2 + codImp3 + valorINC + codImp4 + valorICA + valorTotal + nit + nrocc + nitProveedor + numAdq;
                 using (SHA384 sha384Hash = SHA384.Create())
                 {

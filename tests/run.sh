@@ -1,9 +1,9 @@
 #!/usr/bin/env bash
-# The project's test command: builds everything, runs the validation programs of 001_part and
-# 003_part and the tests of tests/FiscalDeviceTests under Mono (these start and stop the API
-# stand-in themselves and open the dialogs, under xvfb-run where there is no display), and closes
-# with "N passed, N failed" (the PASS and FAIL lines counted; a program that stops without a FAIL
-# line counts as one failure).
+# The project's test command: builds everything, runs the validation programs CurrencyValidation
+# and SessionRetryValidation and the tests of tests/FiscalDeviceTests under Mono (these start and
+# stop the API stand-in themselves and open the dialogs, under xvfb-run where there is no display),
+# and closes with "N passed, N failed" (the PASS and FAIL lines counted; a program that stops
+# without a FAIL line counts as one failure).
 set -u -o pipefail
 cd "$(dirname "$0")/.."
 bash stubs/InvoicingApi/hosts.sh
@@ -23,8 +23,8 @@ run() {
     cat "$log.run" >> "$log"
 }
 
-run 001_part CurrencyValidation
-run 003_part SessionRetryValidation
+run CurrencyValidation CurrencyValidation
+run SessionRetryValidation SessionRetryValidation
 if [ -n "${DISPLAY:-}" ]; then
     run tests/FiscalDeviceTests FiscalDeviceTests
 else

@@ -61,7 +61,7 @@ namespace OEMFiscalServer.FiscalDevice
         private String deviceId;
         private String defaultCurrency;
 
-        public static String getFiscaPath()
+        public static String getFiscalPath()
         {
             return fiscalPath;
         }
@@ -557,7 +557,7 @@ namespace OEMFiscalServer.FiscalDevice
         {
             // Throws if PRINTER_CONFIG.json is missing from the fiscal path. A config without
             // exterProc does nothing.
-            string json = File.ReadAllText(Path.Combine(FiscalDevice.getFiscaPath(), "PRINTER_CONFIG.json"));
+            string json = File.ReadAllText(Path.Combine(FiscalDevice.getFiscalPath(), "PRINTER_CONFIG.json"));
             JPrinter configPrinter = JsonConvert.DeserializeObject<JPrinter>(json);
             if (configPrinter.exterProc != null)
             {

@@ -42,7 +42,7 @@ namespace OEMFiscalServer.FiscalDevice
             tableData.DefaultCell.Padding = 0;
             tableData.WidthPercentage = 90;
 
-            string imagePath = Path.Combine(FiscalDevice.getFiscaPath(), "logo.jpg");
+            string imagePath = Path.Combine(FiscalDevice.getFiscalPath(), "logo.jpg");
             if (File.Exists(imagePath))
             {
                 Image image = Image.GetInstance(imagePath);
@@ -201,7 +201,7 @@ namespace OEMFiscalServer.FiscalDevice
         /// Writes a receipt or invoice PDF; codes maps item ids to printed codes, and invoiceDao,
         /// when present with values, supplies a stored invoice number and CUFE.
         /// </summary>
-        public static void createInvoce(string fileName, JTransactionData data, JPrinter printer, string nroDcto, string name, InvoiceDao invoiceDao, bool printType, Dictionary<string, string> codes)
+        public static void createInvoice(string fileName, JTransactionData data, JPrinter printer, string nroDcto, string name, InvoiceDao invoiceDao, bool printType, Dictionary<string, string> codes)
         {
             int padding = printer.padding;
             Document document = new Document(new Rectangle(getConvertCmsToPoints(printer.papperWidth), getConvertCmsToPoints(printer.papperHeight)));
@@ -224,7 +224,7 @@ namespace OEMFiscalServer.FiscalDevice
             cell.Padding = 0;
             cell.Border = 0;
 
-            string imagePath = Path.Combine(FiscalDevice.getFiscaPath(), "logo.jpg");
+            string imagePath = Path.Combine(FiscalDevice.getFiscalPath(), "logo.jpg");
             if (File.Exists(imagePath))
             {
                 Image image = Image.GetInstance(imagePath);
@@ -388,12 +388,12 @@ namespace OEMFiscalServer.FiscalDevice
                     // 02:30:00. Hours are not capped at 24, so a stay of 30 h prints 30:00:00, and
                     // PadLeft only pads, never trims.
                     double total = (dateTime - parkingEntryTime).TotalSeconds;
-                    var Hours = (int)(total / 3600.0);
-                    total -= Hours * 3600.0;
-                    var Minutes = (int)(total / 60.0);
-                    total -= Minutes * 60.0;
-                    var Second = (int)total;
-                    cell.Phrase = new Paragraph("Tiempo Total " + Hours.ToString().PadLeft(2, '0') + ":" + Minutes.ToString().PadLeft(2, '0') + ":" + Second.ToString().PadLeft(2, '0'), fontMin);
+                    var hours = (int)(total / 3600.0);
+                    total -= hours * 3600.0;
+                    var minutes = (int)(total / 60.0);
+                    total -= minutes * 60.0;
+                    var seconds = (int)total;
+                    cell.Phrase = new Paragraph("Tiempo Total " + hours.ToString().PadLeft(2, '0') + ":" + minutes.ToString().PadLeft(2, '0') + ":" + seconds.ToString().PadLeft(2, '0'), fontMin);
                     cell.PaddingBottom = padding;
                     tableData.AddCell(cell);
                     cell.PaddingBottom = 0;
@@ -669,9 +669,9 @@ namespace OEMFiscalServer.FiscalDevice
         /// Builds the resolution legend from the POS range fields; null fields are concatenated as
         /// empty text.
         /// </summary>
-        public static string getResolutionText(JInvoiceConfig configs)
+        public static string getResolutionText(JInvoiceConfig config)
         {
-            return "Resolución de facturación Número " + configs.pos.resolutionNumber + " de la factura " + configs.pos.resolutionPre + "-" + configs.pos.invoiceFrom + " a la " + configs.pos.resolutionPre + "-" + configs.pos.invoiceUntil + " vigente desde " + configs.pos.dateFrom + " hasta " + configs.pos.dateUntil;
+            return "Resolución de facturación Número " + config.pos.resolutionNumber + " de la factura " + config.pos.resolutionPre + "-" + config.pos.invoiceFrom + " a la " + config.pos.resolutionPre + "-" + config.pos.invoiceUntil + " vigente desde " + config.pos.dateFrom + " hasta " + config.pos.dateUntil;
         }
     }
 }

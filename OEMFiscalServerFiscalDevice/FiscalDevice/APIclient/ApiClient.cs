@@ -16,10 +16,10 @@ namespace OEMFiscalServer.FiscalDevice.APIclient
     public class ApiClient
     {
         private string baseurl;
-        private string findUserMethod;
+        private string findCustomerMethod;
         private string ticketMethod;
         private string sendSessionMethod;
-        private string sentTransactionMethod;
+        private string sendTransactionMethod;
         private string getParametersMethod;
 
         /// <summary>
@@ -29,10 +29,10 @@ namespace OEMFiscalServer.FiscalDevice.APIclient
         public ApiClient(string baseurl)
         {
             this.baseurl = baseurl;
-            this.findUserMethod = "/client/find";
+            this.findCustomerMethod = "/client/find";
             this.ticketMethod = "/client/ticket";
             this.sendSessionMethod = "/transaction/session/save";
-            this.sentTransactionMethod = "/transaction/save";
+            this.sendTransactionMethod = "/transaction/save";
             this.getParametersMethod = "/parameters";
         }
 
@@ -46,7 +46,7 @@ namespace OEMFiscalServer.FiscalDevice.APIclient
             client.Timeout = 3000;
             var request = new RestRequest(Method.GET) { Timeout = 3000 };
             // The query values are joined in as given, without URL encoding.
-            request.Resource = this.findUserMethod + "?tipoDcto=" + tipoDcto + "&nroDcto="+ nroDcto;
+            request.Resource = this.findCustomerMethod + "?tipoDcto=" + tipoDcto + "&nroDcto="+ nroDcto;
             var response = await client.ExecuteAsync(request);
 
             if (response.StatusCode == System.Net.HttpStatusCode.OK)
@@ -126,7 +126,7 @@ namespace OEMFiscalServer.FiscalDevice.APIclient
         {
             var client = new RestClient(this.baseurl);
             client.Timeout = 3000;
-            var request = new RestRequest(sentTransactionMethod, Method.POST) { Timeout = 3000 };
+            var request = new RestRequest(sendTransactionMethod, Method.POST) { Timeout = 3000 };
             request.RequestFormat = DataFormat.Json;
             request.AddJsonBody(jTransactionData);
             IRestResponse response = await client.ExecuteAsync(request);
@@ -138,7 +138,7 @@ namespace OEMFiscalServer.FiscalDevice.APIclient
         {
             var client = new RestClient(this.baseurl);
             client.Timeout = 3000;
-            var request = new RestRequest(sentTransactionMethod, Method.POST) { Timeout = 3000 };
+            var request = new RestRequest(sendTransactionMethod, Method.POST) { Timeout = 3000 };
             request.RequestFormat = DataFormat.Json;
             request.AddJsonBody(transaction);
             IRestResponse response = client.Execute(request);

@@ -8,19 +8,15 @@ namespace OEMFiscalServer.FiscalDevice.JsonClasess
     {
         public JCustomer() { }
 
-        /// <summary>
-        /// The misspelled parameter names only affect callers that use named arguments. The JSON
-        /// keys come from the property names.
-        /// </summary>
-        public JCustomer(string name, string addressLine1, string addresLine2, string city, string zipCode, string country, string taxRegistrationNumbre)
+        public JCustomer(string name, string addressLine1, string addressLine2, string city, string zipCode, string country, string taxRegistrationNumber)
         {
             this.name = name;
             this.addressLine1 = addressLine1;
-            this.addressLine2 = addresLine2;
+            this.addressLine2 = addressLine2;
             this.city = city;
             this.zipCode = zipCode;
             this.country = country;
-            this.taxRegistrationNumber = taxRegistrationNumbre;
+            this.taxRegistrationNumber = taxRegistrationNumber;
         }
 
         public string name { get; set; }

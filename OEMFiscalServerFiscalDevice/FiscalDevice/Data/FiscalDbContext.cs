@@ -73,8 +73,7 @@ namespace OEMFiscalServer.FiscalDevice.Data
 
             modelBuilder.Entity<ReplaceCodeEntity>().ToTable("ReplaceCodes");
 
-            modelBuilder.Entity<DctoTypeEntity>().ToTable("TipoDcto");
-            // Discount type ids are supplied by the caller, as with TaxId.
+            // Document type ids are supplied by the caller, as with TaxId.
             modelBuilder.Entity<DctoTypeEntity>().Property(item => item.Id).HasDatabaseGeneratedOption(DatabaseGeneratedOption.None);
 
             modelBuilder.Entity<FiscalSessionEntity>().ToTable("FiscalSessions");

@@ -7,7 +7,6 @@ using System.IO;
 using System.Net;
 using Newtonsoft.Json;
 using RestSharp;
-using OEMFiscalServer.FiscalDevice;
 using OEMFiscalServer.FiscalDevice.JsonClasess;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -217,8 +216,7 @@ namespace OEMFiscalServer.FiscalDevice
                     // taxValue is a percentage. Example: unit price 1190, no discount, tax 19
                     // gives 1190 / 1.19 = 1000.
                     var itemPrice = invoiceItem.unitPrice - discountAmount;
-                    var unit = itemPrice / (decimal)(1 + (invoiceItem.taxValue / 100.0));
-                    invoiceItem.taxBase = unit;
+                    invoiceItem.taxBase = itemPrice / (decimal)(1 + (invoiceItem.taxValue / 100.0));
                 }
 
                 JParkingItem invoiceParkingItem = null;
@@ -334,8 +332,7 @@ namespace OEMFiscalServer.FiscalDevice
             {
                 // Blocks until the lookup finishes. An exception thrown by the lookup surfaces
                 // here wrapped in an AggregateException.
-                var task = Task.Run(async () => await userClient.findTicket(currentTicket));
-                JCustomerData jCustomerData = task.Result;
+                JCustomerData jCustomerData = Task.Run(async () => await userClient.findTicket(currentTicket)).Result;
                 int customerId = 0;
                 if (jCustomerData != null)
                     customerId = jCustomerData.id;
@@ -575,7 +572,7 @@ namespace OEMFiscalServer.FiscalDevice
 
                     // Output is read to the end before WaitForExit so the child cannot stall on a
                     // full output pipe. The text itself is discarded.
-                    string output = process.StandardOutput.ReadToEnd();
+                    process.StandardOutput.ReadToEnd();
                     process.WaitForExit();
                 }
             }

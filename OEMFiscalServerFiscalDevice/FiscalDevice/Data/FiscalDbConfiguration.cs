@@ -19,9 +19,9 @@ namespace OEMFiscalServer.FiscalDevice.Data
             // The cast assumes the factory returns DbProviderServices; a null result would
             // register null services.
             var providerServices = (System.Data.Entity.Core.Common.DbProviderServices)
-                ((System.IServiceProvider)efFactory).GetService(typeof(System.Data.Entity.Core.Common.DbProviderServices));
+                efFactory.GetService(typeof(System.Data.Entity.Core.Common.DbProviderServices));
             // Register under every name EF6 might search
-            SetProviderFactory("System.Data.SQLite", (System.Data.Common.DbProviderFactory)System.Data.SQLite.SQLiteFactory.Instance);
+            SetProviderFactory("System.Data.SQLite", System.Data.SQLite.SQLiteFactory.Instance);
             // Both invariant names map to the same factory and services so connection strings
             // using either name resolve.
             SetProviderFactory("System.Data.SQLite.EF6", efFactory);

@@ -1,4 +1,3 @@
-using OEMFiscalServer.FiscalDevice.JsonClasess;
 using System.Collections.Generic;
 
 namespace OEMFiscalServer.FiscalDevice.JsonClasess
